@@ -14,6 +14,7 @@ using BRADEDEX.Devices.NewLiveCommunication;
 using BRADEDEX.Devices.NewLiveExtensions;
 using BRADEDEX.InformationTypes;
 using BRADEDEX.Goodies;
+using GarriLin;
 
 namespace BRADEDEX.Devices
 {
