@@ -198,10 +198,10 @@ namespace BRADEDEX.Compression
         /// </summary>
         private static string GetEntryPath(string baseDir, string entryName)
         {
-            // The trailing backslash makes the root a directory prefix, so for base C:\out a
-            // target like C:\outside\x does not match C:\out\.
-            string root = System.IO.Path.GetFullPath(baseDir + @"\");
-            string target = System.IO.Path.GetFullPath(baseDir + @"\" + entryName);
+            // The trailing directory separator makes the root a directory prefix, so for base
+            // C:\out a target like C:\outside\x does not match C:\out\.
+            string root = System.IO.Path.GetFullPath(baseDir + System.IO.Path.DirectorySeparatorChar);
+            string target = System.IO.Path.GetFullPath(baseDir + System.IO.Path.DirectorySeparatorChar + entryName);
             if (!target.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new System.IO.IOException("Entry is outside the target directory: " + entryName);
             return target;
