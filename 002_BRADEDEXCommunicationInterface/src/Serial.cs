@@ -182,10 +182,7 @@ namespace BRADEDEX.Communication.Interface
 			        {
 				        byte[] buffer = new byte[byteCount];
 
-				        for (int i = 0; i < buffer.Length; ++i)
-				        {
-						    buffer [i] = (byte)port.ReadByte ();
-				        }
+				        port.Read (buffer, 0, buffer.Length);
 
 				        Received (buffer);
 			        }
