@@ -18,12 +18,6 @@ public class SerialLinkTests
         return received;
     }
 
-    static void WaitForCount(List<byte> received, int count)
-    {
-        for (int i = 0; i < 50 && received.Count < count; i++)
-            Thread.Sleep(100);
-    }
-
     [Fact]
     public void SerialSendsAndRaisesReceived()
     {
@@ -35,7 +29,7 @@ public class SerialLinkTests
         serial.Send(new byte[] { 1, 2, 3 });
         Assert.Equal(new byte[] { 1, 2, 3 }, VirtualLine.Read(peer, 3));
         peer.Write(new byte[] { 4, 5, 6 });
-        WaitForCount(received, 3);
+        VirtualLine.WaitFor(() => received.Count >= 3);
         Assert.Equal(new byte[] { 4, 5, 6 }, received);
         Assert.True(serial.Close());
         Assert.False(serial.IsOpen);
@@ -74,7 +68,7 @@ public class SerialLinkTests
         Task<bool> sending = Task.Run(() => pc.SendDataOnPoll(new byte[] { 1, 2 }, TimeSpan.FromSeconds(1)));
         peer.Write(new byte[] { 0xAA, 0xBB, 0x11 });
         Assert.False(sending.Result);
-        WaitForCount(received, 3);
+        VirtualLine.WaitFor(() => received.Count >= 3);
         Assert.Equal(new byte[] { 0xAA, 0xBB, 0x11 }, received);
         Assert.False(Task.Run(() => peer.ReadByte()).Wait(300));
         peer.Dispose();

@@ -33,7 +33,7 @@ sealed class VirtualLine : IDisposable
         socat.BeginErrorReadLine();
     }
 
-    static void WaitFor(Func<bool> ready)
+    public static void WaitFor(Func<bool> ready)
     {
         for (int i = 0; i < 100 && !ready(); i++)
             Thread.Sleep(100);
