@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BRADEDEX.Goodies;
 
 namespace BRADEDEX.Communication.Framing
@@ -131,10 +132,10 @@ namespace BRADEDEX.Communication.Framing
 		}
 		public override bool Equals (object obj)
 		{
-			if (obj == null)
+			if (!(obj is Frame))
 				return false;
 			Frame b = (Frame)obj;
-			return ((Delimiter == b.Delimiter) && (Address == b.Address) && (Data.Equals (b.Data)));
+			return ((Delimiter == b.Delimiter) && (Address == b.Address) && (Command == b.Command) && (Data.SequenceEqual (b.Data)));
 		}
 
 		public static bool operator == (Frame a, Frame b)

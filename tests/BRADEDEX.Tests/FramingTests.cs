@@ -43,6 +43,15 @@ public class FramingTests
     }
 
     [Fact]
+    public void FramesAreEqualByContentAndCommand()
+    {
+        Frame other = Sample();
+        Assert.True(Sample() == other);
+        other.Command = 0x11;
+        Assert.True(Sample() != other);
+    }
+
+    [Fact]
     public void DataOver255BytesThrows()
     {
         Assert.Throws<ArgumentException>(() => new Frame().Data = new byte[256]);
