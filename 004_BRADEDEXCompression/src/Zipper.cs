@@ -59,27 +59,32 @@ namespace BRADEDEX.Compression
         {
             bool b1HasEntries = true;
             string[] sa_returnstrings = new string[0];
-            System.IO.FileStream ios = System.IO.File.Open(Filename, System.IO.FileMode.Open);
+            System.IO.FileStream ios = System.IO.File.OpenRead(Filename);
             ICSharpCode.SharpZipLib.Zip.ZipInputStream zis = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(ios);
-            // Walks the entries in archive order until GetNextEntry returns null. An archive with
-            // no entries gives an empty array, not null.
-            do
+            try
             {
-                ICSharpCode.SharpZipLib.Zip.ZipEntry ze = zis.GetNextEntry();
-                if (ze == null)
+                // Walks the entries in archive order until GetNextEntry returns null. An archive
+                // with no entries gives an empty array, not null.
+                do
                 {
-                    b1HasEntries = false;
-                }
-                else
-                {
-                    // The array grows by one element per entry, so n entries cost n copies.
-                    Array.Resize(ref sa_returnstrings, sa_returnstrings.Length + 1);
-                    sa_returnstrings[sa_returnstrings.Length - 1] = ze.Name;
-                }
-            } while (b1HasEntries);
-
-            zis.Close();
-            ios.Close();
+                    ICSharpCode.SharpZipLib.Zip.ZipEntry ze = zis.GetNextEntry();
+                    if (ze == null)
+                    {
+                        b1HasEntries = false;
+                    }
+                    else
+                    {
+                        // The array grows by one element per entry, so n entries cost n copies.
+                        Array.Resize(ref sa_returnstrings, sa_returnstrings.Length + 1);
+                        sa_returnstrings[sa_returnstrings.Length - 1] = ze.Name;
+                    }
+                } while (b1HasEntries);
+            }
+            finally
+            {
+                zis.Close();
+                ios.Close();
+            }
             
             ios = null;
             zis = null;
@@ -124,7 +129,7 @@ namespace BRADEDEX.Compression
                             {
                                 if (ze.Name == Filename)
                                 {
-                                    System.IO.FileStream streamWriter = new System.IO.FileStream(GetEntryPath(this._s_tempdir, ze.Name), System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                                    using System.IO.FileStream streamWriter = new System.IO.FileStream(GetEntryPath(this._s_tempdir, ze.Name), System.IO.FileMode.Create, System.IO.FileAccess.Write);
                                     int iSize;
                                     int siz = 1024;
                                     byte[] data = new byte[siz];
@@ -172,12 +177,12 @@ namespace BRADEDEX.Compression
         /// <param name="BufferSize">Buffer Size</param>
         public void UnZip(string SrcFile, string DstFile, int BufferSize)
         {
-            System.IO.FileStream streamReader = new System.IO.FileStream(SrcFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            ICSharpCode.SharpZipLib.Zip.ZipInputStream s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(streamReader);
+            using System.IO.FileStream streamReader = new System.IO.FileStream(SrcFile, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using ICSharpCode.SharpZipLib.Zip.ZipInputStream s = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(streamReader);
             ICSharpCode.SharpZipLib.Zip.ZipEntry theEntry = s.GetNextEntry();
             // The target folder must already exist, because this method, unlike UncompressFile,
             // does not create it.
-            System.IO.FileStream streamWriter = new System.IO.FileStream(GetEntryPath(DstFile, theEntry.Name), System.IO.FileMode.Create, System.IO.FileAccess.Write);
+            using System.IO.FileStream streamWriter = new System.IO.FileStream(GetEntryPath(DstFile, theEntry.Name), System.IO.FileMode.Create, System.IO.FileAccess.Write);
             int iSize;
             byte[] data = new byte[BufferSize];
             do

@@ -33,6 +33,8 @@ public class ZipperTests : IDisposable
 
         Assert.Equal(new[] { "a.txt", "b.txt" }, zipper.FilesInArchive);
         Assert.Equal(2, zipper.ZipEntries);
+        using (File.Open(archive, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.Equal(2, new Zipper(archive, output).ZipEntries);
         Assert.True(zipper.UnCompressFile("b.txt"));
         Assert.Equal("content of b.txt", File.ReadAllText(Path.Combine(output, "b.txt")));
 
