@@ -44,7 +44,9 @@ namespace BRADEDEX.Communication.Interface
 	            {
 	                port.ReceivedBytesThreshold = 1;
 					SerialPortFixer.Execute (PortName);
-	                port.Open();
+	                // Close leaves the port itself open, so a reopen only attaches the handler again.
+	                if (!port.IsOpen)
+	                    port.Open();
 	                IsOpen = true;
 
 	                // Removing first keeps a repeated Open from attaching the handler twice.
@@ -95,7 +97,9 @@ namespace BRADEDEX.Communication.Interface
 	        port.DataReceived -= port_DataReceived;
 	        IsOpen = false;
 
-	        SafeDisconnect (port, port.BaseStream);
+	        // BaseStream throws on a port that never opened, which has nothing to disconnect.
+	        if (port.IsOpen)
+	            SafeDisconnect (port, port.BaseStream);
 
 	        if (disposing)
 	            GC.SuppressFinalize (this);

@@ -33,7 +33,17 @@ public class SerialLinkTests
         Assert.Equal(new byte[] { 4, 5, 6 }, received);
         Assert.True(serial.Close());
         Assert.False(serial.IsOpen);
+        Assert.True(serial.Open());
         peer.Dispose();
+    }
+
+    [Fact]
+    public void AnUnopenedSerialDisposesAndStaysUsable()
+    {
+        var serial = new Serial("/dev/ttyUSB29");
+        Assert.False(serial.Open());
+        serial.Dispose();
+        Assert.True(serial.Close());
     }
 
     [Fact]
