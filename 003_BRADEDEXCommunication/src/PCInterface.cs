@@ -49,66 +49,71 @@ namespace BRADEDEX.Communication
             // them.
             if (PollFrame != null)
             {
-                //Determine if the data contains a poll frame
-                for (int iData = 0; iData < data.Length; iData++)
+                try
                 {
-                    //Right now searching for poll
-                    if (foundPollFrameIndex < PollFrame.Length && data[iData] == PollFrame[foundPollFrameIndex])
+                    //Determine if the data contains a poll frame
+                    for (int iData = 0; iData < data.Length; iData++)
                     {
-                        //Poll with index found
-                        if ((++foundPollFrameIndex) >= PollFrame.Length)
+                        //Right now searching for poll
+                        if (foundPollFrameIndex < PollFrame.Length && data[iData] == PollFrame[foundPollFrameIndex])
                         {
-                            //Polling frame found => Reset found index
-                            foundPollFrameIndex = 0;
-                            //Poll frame found => Broadcast event
-                            if (PollFrameFound != null)
+                            //Poll with index found
+                            if ((++foundPollFrameIndex) >= PollFrame.Length)
                             {
-                                // Runs while waitHandleChangePoll is held, so a handler that calls
-                                // SetPollFrame on an open connection would wait on itself.
-                                PollFrameFound(PollFrame);
+                                //Polling frame found => Reset found index
+                                foundPollFrameIndex = 0;
+                                //Poll frame found => Broadcast event
+                                if (PollFrameFound != null)
+                                {
+                                    // Runs while waitHandleChangePoll is held, so a handler that calls
+                                    // SetPollFrame on an open connection would wait on itself.
+                                    PollFrameFound(PollFrame);
+                                }
                             }
                         }
-                    }
-                    else if (data[iData] == PollFrame[0])
-                    {
-                        //Not polling
-                        //The new frame is a possible start frame, broadcast old data
-                        if (Received != null)
+                        else if (data[iData] == PollFrame[0])
                         {
-                            // The byte restarts a possible poll, so the partial match so far is
-                            // released as ordinary data; with foundPollFrameIndex 0 this sends an
-                            // empty array.
-                            byte[] pollMatchFrame = new byte[foundPollFrameIndex]; //Data in PollFrame array not data-received-array
-                            Array.Copy(PollFrame, 0, pollMatchFrame, 0, foundPollFrameIndex);
-                            Received(pollMatchFrame);
+                            //Not polling
+                            //The new frame is a possible start frame, broadcast old data
+                            if (Received != null)
+                            {
+                                // The byte restarts a possible poll, so the partial match so far is
+                                // released as ordinary data; with foundPollFrameIndex 0 this sends an
+                                // empty array.
+                                byte[] pollMatchFrame = new byte[foundPollFrameIndex]; //Data in PollFrame array not data-received-array
+                                Array.Copy(PollFrame, 0, pollMatchFrame, 0, foundPollFrameIndex);
+                                Received(pollMatchFrame);
+                            }
+
+                            //Reset found index and recheck the current byte
+                            foundPollFrameIndex = 0;
+
+                            //Retry data from start
+                            iData--;
                         }
-
-                        //Reset found index and recheck the current byte
-                        foundPollFrameIndex = 0;
-
-                        //Retry data from start
-                        iData--;
-                    }
-                    else
-                    {
-                        //Known data, no polling, broadcast
-                        if (Received != null)
+                        else
                         {
-                            // On a mismatch the partial poll prefix plus the current byte is
-                            // passed on, e.g. poll AA BB CC, received AA BB 11 gives listeners AA
-                            // BB 11 in one array.
-                            byte[] missmatch = new byte[foundPollFrameIndex+1];//Data in PollFrame array not data-received-array, +1 because of the current byte
-                            Array.Copy(PollFrame, 0, missmatch, 0, foundPollFrameIndex);
-                            missmatch[missmatch.Length - 1] = data[iData];
-                            Received(missmatch);
+                            //Known data, no polling, broadcast
+                            if (Received != null)
+                            {
+                                // On a mismatch the partial poll prefix plus the current byte is
+                                // passed on, e.g. poll AA BB CC, received AA BB 11 gives listeners AA
+                                // BB 11 in one array.
+                                byte[] missmatch = new byte[foundPollFrameIndex+1];//Data in PollFrame array not data-received-array, +1 because of the current byte
+                                Array.Copy(PollFrame, 0, missmatch, 0, foundPollFrameIndex);
+                                missmatch[missmatch.Length - 1] = data[iData];
+                                Received(missmatch);
+                            }
+                            //Reset found index
+                            foundPollFrameIndex = 0;
                         }
-                        //Reset found index
-                        foundPollFrameIndex = 0;
                     }
                 }
-
-                //Free the lock
-                waitHandleChangePoll.Set();
+                finally
+                {
+                    //Free the lock, also when a handler throws
+                    waitHandleChangePoll.Set();
+                }
             }
             else
             {
@@ -198,14 +203,18 @@ namespace BRADEDEX.Communication
                 ReceiveHandler receiveHandler = null;
                 bool sent = false;
 
-                // The handler runs on the receive thread inside ReceiveData; it sends once per
+                // The handler runs on the receive thread inside ReceiveData; it sends on the first
                 // poll while subscribed and signals the waiting caller.
                 receiveHandler = frame =>
                     {
+                        if (sent)
+                            return;
                         communicationInterface.Send(data);
                         sent = true;
                         waitHandleSendOnPoll.Set();
                     };
+                // A signal left by a poll after an earlier call's timeout must not end this wait.
+                waitHandleSendOnPoll.Reset();
                 PollFrameFound += receiveHandler;
                 // The return value is ignored; sent tells whether a poll arrived within the
                 // timeout (default one second).

@@ -66,6 +66,28 @@ public class SerialLinkTests
         peer.Dispose();
     }
 
+    sealed class Link : ICom
+    {
+        public bool IsOpen => true;
+        public event ReceiveHandler Received;
+        public bool Open() => true;
+        public bool Close() => true;
+        public void Send(byte[] data) { }
+        public void Raise(byte[] data) => Received(data);
+    }
+
+    [Fact]
+    public void AThrowingHandlerLeavesThePollFrameChangeable()
+    {
+        var link = new Link();
+        var pc = new PCInterface(link);
+        pc.SetPollFrame(Poll);
+        pc.Received += data => throw new InvalidOperationException();
+
+        Assert.Throws<InvalidOperationException>(() => link.Raise(new byte[] { 0x11 }));
+        Assert.True(Task.Run(() => pc.SetPollFrame(null)).Wait(1000));
+    }
+
     [Fact]
     public void APollPrefixFollowedByOtherBytesIsPassedOnAndSendsNothing()
     {
