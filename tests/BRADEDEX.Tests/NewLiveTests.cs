@@ -75,7 +75,9 @@ public class NewLiveTests
         Assert.True(new NewLive("/dev/ttyUSB14").GetSystemData());
         Assert.True(holder.GetSystemData());
         Assert.Same(shared, LivePCInterface.GetLivePCInstance(new Serial("/dev/ttyUSB14"), "/dev/ttyUSB14"));
+        Assert.True(shared.Open());
         holder.Close();
+        Assert.False(shared.IsOpen);
         Assert.NotSame(shared, LivePCInterface.GetLivePCInstance(new Serial("/dev/ttyUSB14"), "/dev/ttyUSB14"));
     }
 

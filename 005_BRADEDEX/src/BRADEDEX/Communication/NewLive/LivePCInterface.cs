@@ -56,7 +56,7 @@ namespace BRADEDEX.Communication.NewLive
         {
             if (IsOpen)
             {
-                this.Close();
+                base.Dispose();
             }
             instances.Remove(this);
         }
