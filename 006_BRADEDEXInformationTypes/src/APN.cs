@@ -9,7 +9,7 @@ namespace BRADEDEX.InformationTypes {
 
         /// <summary>
         /// These are display texts and also the parsing keys, so each must stay distinct even when
-        /// upper-cased. They are const so one can serve as a default parameter value.
+        /// upper-cased.
         /// </summary>
         private const string s_authNone = "None", s_authPAP = "PAP", s_authCHAP = "CHAP", s_authMSCHAP = "MSCHAP", s_authMSCHAP_V2 = "MSCHAP V2", s_authEAP = "EAP", s_authANY = "Any";
 
@@ -40,8 +40,8 @@ namespace BRADEDEX.InformationTypes {
         /// <param name="Password">The auth password.</param>
         /// <param name="PLMN">The PLMN.</param>
         /// <param name="AuthenticationType">Type of the authentication.</param>
-        public APN(string Name, string User = "", string Password = "", string PLMN = "",
-            string AuthenticationType = s_authANY)
+        public APN(string Name, string User, string Password, string PLMN,
+            string AuthenticationType)
             : this(Name, User, Password, PLMN, StringToAuthenticationType(AuthenticationType)) {
         }
 
@@ -129,7 +129,7 @@ namespace BRADEDEX.InformationTypes {
         ///   <c>true</c> if the specified object is equal to this instance; otherwise, <c>false</c>.
         /// </returns>
         public override bool Equals(object obj) {
-            return base.Equals(obj);
+            return this == obj as APN;
         }
 
         /// <summary>
@@ -139,7 +139,7 @@ namespace BRADEDEX.InformationTypes {
         /// A hash code for this instance, suitable for use in hashing algorithms and data structures like a hash table. 
         /// </returns>
         public override int GetHashCode() {
-            return base.GetHashCode();
+            return HashCode.Combine(Name, PLMN, User, Password, AuthenticationType);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using BRADEDEX.InformationTypes;
 using Xunit;
 
@@ -18,6 +19,9 @@ public class APNTests
         Assert.True(apn != new APN("internet", "user", "pass", "26202", "PAP"));
         Assert.True(apn != new APN("internet", "user", "pass", "26201", "CHAP"));
         Assert.False(apn == null);
+        Assert.True(new APN("internet") == new APN("internet", "", "", "", "None"));
+        Assert.True(apn.Equals(new APN("internet", "user", "pass", "26201", "PAP")));
+        Assert.Single(new HashSet<APN> { apn, new APN("internet", "user", "pass", "26201", "PAP") });
     }
 
     [Fact]
