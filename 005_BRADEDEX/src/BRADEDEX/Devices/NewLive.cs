@@ -153,19 +153,21 @@ namespace BRADEDEX.Devices
                 }
             }
 
-            
-            
+            try
+            {
                 comInterface.SendData(send.GetByteArray());
                 // The result of the wait is ignored; on timeout _recFrame stays null and the
                 // caller gets null.
                 _waithandle.WaitOne(waitTimeout);
+            }
+            finally
+            {
                 comInterface.Received -= rcvH;
 
                 // Clearing here keeps leftover bytes from one exchange out of the next one.
                 Array.Clear(recBuffer, 0, recBuffer.Length);
                 recBufferPtr = 0;
-
-            
+            }
 
          
 
@@ -206,7 +208,8 @@ namespace BRADEDEX.Devices
                     else
                     {
                         // Parsing stops at the first record that cannot be read; the records
-                        // already added stay in the list and the method still returns true.
+                        // already added stay in the list and the method returns false.
+                        _success = false;
                         break;
                     }
                 }
@@ -239,8 +242,10 @@ namespace BRADEDEX.Devices
             try
             {
                 _end = Array.IndexOf<byte>(data, 0x1F, _start);
-                // A result of -1 (not found) or 0 leaves the field empty; _start then moves from
-                // -1 to 0, so the next search starts at the beginning again.
+                // A missing unit separator makes the record unreadable; a result of 0 leaves the
+                // field empty.
+                if (_end < 0)
+                    return null;
                 if (_end > 0)
                 {
                     _PLMN = ASCIIEncoding.ASCII.GetString(data.SubArray(_start, _end - _start));
@@ -248,6 +253,8 @@ namespace BRADEDEX.Devices
                 _start = _end + 1;
 
                 _end = Array.IndexOf<byte>(data, 0x1F, _start);
+                if (_end < 0)
+                    return null;
                 if (_end > 0)
                 {
                     _name = ASCIIEncoding.ASCII.GetString(data.SubArray(_start, _end - _start));
@@ -255,6 +262,8 @@ namespace BRADEDEX.Devices
                 _start = _end + 1;
 
                 _end = Array.IndexOf<byte>(data, 0x1F, _start);
+                if (_end < 0)
+                    return null;
                 if (_end > 0)
                 {
                     _user = ASCIIEncoding.ASCII.GetString(data.SubArray(_start, _end - _start));
@@ -330,8 +339,8 @@ namespace BRADEDEX.Devices
             bool _success = false;
             try
             {
-                // Disposing at the end of this block removes the shared instance from the
-                // registry, even if Open had stored it.
+                // Disposing at the end of this block closes the link; the shared instance stays in
+                // the registry until Close.
                 using (LivePCInterface _interface = LivePCInterface.GetLivePCInstance(CommunicationInterface, this.ComPort))
                 {
                     Frame sndFrame = FrameFactory.GetParameterRequestFrame(RS485_ADDRESS);
@@ -357,6 +366,7 @@ namespace BRADEDEX.Devices
 
                         IMEI = Encoding.ASCII.GetString(rcvFrame.Data.SubArray(pointer + 5, 15));
                         ModemSoftwareVersion = Encoding.ASCII.GetString(rcvFrame.Data.SubArray(pointer + 20, 15));
+                        _success = true;
 
                     }
 
@@ -371,9 +381,11 @@ namespace BRADEDEX.Devices
                     {
                         //Scan code or Test version
                         TestVersion = Encoding.ASCII.GetString(new byte[] { rcvFrame.Data[12] });
-                        // Success depends only on the device info reply; a failed parameter read
-                        // still leaves this true.
-                        _success = true;
+                    }
+                    else
+                    {
+                        // Success needs both replies.
+                        _success = false;
                     }
 
                 }
@@ -570,6 +582,7 @@ namespace BRADEDEX.Devices
                     _startPointer = (short)(_index++ * threshold);
 
                     bool success = false;
+                    tries = 0;
                     do
                     {
                         success = SendReceiveStandard(FrameFactory.GetAPNRequestFrame(RS485_ADDRESS, _startPointer, (byte)Math.Min(APN_MEMORY_SIZE - _startPointer, threshold)), out response, _interface, 0, 200);
@@ -655,6 +668,7 @@ namespace BRADEDEX.Devices
                 {                    
                     _transitionPointer = (short)(MAX_APN_PAR * i);
 
+                    tries = 0;
                     do
                     {
                         _success2 = SendReceiveStandard(FrameFactory.GetAPNSetFrame(RS485_ADDRESS, _transitionPointer, 
