@@ -37,7 +37,7 @@ namespace BRADEDEX.Devices
 
         public readonly string ComPort;
 
-        //GPRS - RS458 Size 32K
+        //GPRS - RS485 Size 32K
         public const int APN_MEMORY_SIZE = 32768;
         public const byte APN_MEMORY_RECORD_SEPERATOR = 0x1E; //RS
         public const byte APN_MEMORY_UNIT_SEPARATOR = 0x1F; //US
@@ -87,9 +87,9 @@ namespace BRADEDEX.Devices
         {
             this.ComPort = ComPort;
 
-            this.Host = this.Host = this.PinCode = this.Host = this.TestVersion = this.HardwareVersion = this.SoftwareVersion = this.Serialnumber = string.Empty;
-            this.Port = (ushort)0;
-            this.PinCodeStatus = (byte)(0);
+            this.Host = this.PinCode = this.TestVersion = this.HardwareVersion = this.SoftwareVersion = this.Serialnumber = string.Empty;
+            this.Port = 0;
+            this.PinCodeStatus = 0;
             this.APNs = new List<APN>();
 
             //Initialize with speed 9.6 kBaud, no Parity, 8 Data Bits, 1 Stop Bit
@@ -192,7 +192,7 @@ namespace BRADEDEX.Devices
                 {
                     // The search is not bounded by indexEndOfAPNs, so a record separator is
                     // expected before the end marker.
-                    _end = Array.IndexOf<byte>(data, 0x1E, _start);
+                    _end = Array.IndexOf<byte>(data, APN_MEMORY_RECORD_SEPERATOR, _start);
                     if (_end == -1)
                     {
                         break;
@@ -241,7 +241,7 @@ namespace BRADEDEX.Devices
             
             try
             {
-                _end = Array.IndexOf<byte>(data, 0x1F, _start);
+                _end = Array.IndexOf<byte>(data, APN_MEMORY_UNIT_SEPARATOR, _start);
                 // A missing unit separator makes the record unreadable; a result of 0 leaves the
                 // field empty.
                 if (_end < 0)
@@ -252,7 +252,7 @@ namespace BRADEDEX.Devices
                 }
                 _start = _end + 1;
 
-                _end = Array.IndexOf<byte>(data, 0x1F, _start);
+                _end = Array.IndexOf<byte>(data, APN_MEMORY_UNIT_SEPARATOR, _start);
                 if (_end < 0)
                     return null;
                 if (_end > 0)
@@ -261,7 +261,7 @@ namespace BRADEDEX.Devices
                 }
                 _start = _end + 1;
 
-                _end = Array.IndexOf<byte>(data, 0x1F, _start);
+                _end = Array.IndexOf<byte>(data, APN_MEMORY_UNIT_SEPARATOR, _start);
                 if (_end < 0)
                     return null;
                 if (_end > 0)
@@ -270,7 +270,7 @@ namespace BRADEDEX.Devices
                 }
                 _start = _end + 1;
 
-                int _authEnd = Array.IndexOf<byte>(data, 0x1F, _start);
+                int _authEnd = Array.IndexOf<byte>(data, APN_MEMORY_UNIT_SEPARATOR, _start);
                 // A fourth unit separator means the record carries an authentication field;
                 // without one, the password ends at the record separator.
                 bool containsAuthentication = _authEnd > 0;
@@ -278,7 +278,7 @@ namespace BRADEDEX.Devices
                 if (_authEnd > 0)
                     _end = _authEnd;
                 else 
-                    _end = Array.IndexOf<byte>(data, 0x1E, _start);
+                    _end = Array.IndexOf<byte>(data, APN_MEMORY_RECORD_SEPERATOR, _start);
 
                 if (_end > 0)
                 {
@@ -288,7 +288,7 @@ namespace BRADEDEX.Devices
 
                 if (containsAuthentication)
                 {                    
-                    _end = Array.IndexOf<byte>(data, 0x1E, _start);
+                    _end = Array.IndexOf<byte>(data, APN_MEMORY_RECORD_SEPERATOR, _start);
                     if (_end > 0)
                     {
                         _authentication = ASCIIEncoding.ASCII.GetString(data.SubArray(_start, _end - _start));
@@ -354,7 +354,7 @@ namespace BRADEDEX.Devices
                     // Data[0] is a status byte, where 0 means success. The layout after it: 1 byte
                     // software version, 1 byte hardware version, 3 bytes serial number, 15 bytes
                     // IMEI, 15 bytes modem version.
-                    if (rcvFrame != null && rcvFrame.Data[0] == 0x00) // 0x00 for No error
+                    if (rcvFrame != null && rcvFrame.Data[0] == FrameFactory.NOERROR)
                     {
                         //Software and Hardware versions
                         int pointer = 1;
@@ -377,7 +377,7 @@ namespace BRADEDEX.Devices
                         Console.WriteLine("<< " + rcvFrame);
                     else
                         Console.WriteLine("<< nothing");
-                    if (rcvFrame != null && rcvFrame.Data[0] == 0x00) // Success
+                    if (rcvFrame != null && rcvFrame.Data[0] == FrameFactory.NOERROR)
                     {
                         //Scan code or Test version
                         TestVersion = Encoding.ASCII.GetString(new byte[] { rcvFrame.Data[12] });
@@ -404,8 +404,7 @@ namespace BRADEDEX.Devices
         /// </summary>
         protected bool SendReceiveStandard(Frame frame, PCInterface _interface, int retries = 0, int waitForAnswerTimeout = -1)
         {
-            Frame rvcFrame;
-            return SendReceiveStandard(frame, out rvcFrame, _interface, retries, waitForAnswerTimeout);
+            return SendReceiveStandard(frame, out _, _interface, retries, waitForAnswerTimeout);
         }
 
         protected bool SendReceiveStandard(Frame frame, out Frame response, PCInterface _interface, int retries = 0, int waitForAnswerTimeout = -1)
@@ -424,7 +423,7 @@ namespace BRADEDEX.Devices
                         rcvFrame = SendReceiveData(frame, _interface);
                     response = rcvFrame;
                     // The reply is accepted only when its status byte is 0.
-                    if (rcvFrame != null && rcvFrame.Data[0] == 0x00)
+                    if (rcvFrame != null && rcvFrame.Data[0] == FrameFactory.NOERROR)
                         _success = true;
 
                     if (!_success)
@@ -514,11 +513,11 @@ namespace BRADEDEX.Devices
 
                                 if (_success)
                                 {
-                                    //128 Bytes per Package: 100/(File-Length in Bytes/} * X
-                                    int tmp = Convert.ToInt32(Math.Round(((double)128 / (double)length) * (double)packetCounter * (double)100));                                    
-                                    if (tmp > _progress)
+                                    //MAX_APN_PAR bytes per packet: percent done = 100 * MAX_APN_PAR * packetCounter / file length
+                                    int percentDone = Convert.ToInt32(Math.Round((double)MAX_APN_PAR / length * packetCounter * 100));                                    
+                                    if (percentDone > _progress)
                                     {
-                                        _progress = tmp;
+                                        _progress = percentDone;
                                         if (UpdateProcessReport != null)
                                             UpdateProcessReport(this, _progress);
                                     }
@@ -601,7 +600,7 @@ namespace BRADEDEX.Devices
 
                         // The whole 32K buffer is searched, not just the block just received; the
                         // 0x1A end marker finishes the read.
-                        if (Array.IndexOf<byte>(data, 0x1A) >= 0)
+                        if (Array.IndexOf<byte>(data, APN_MEMORY_END_OF_FILE) >= 0)
                         {
                             _finished = true;
                             continue;
@@ -624,7 +623,7 @@ namespace BRADEDEX.Devices
             if (_success)
             {
                 APNs.Clear();
-                int endOfAPNs = Array.IndexOf<byte>(data, 0x1A);
+                int endOfAPNs = Array.IndexOf<byte>(data, APN_MEMORY_END_OF_FILE);
                 _success = _success && ExtractAPNsFromByteArray(data, endOfAPNs);                
             }
 
@@ -658,7 +657,7 @@ namespace BRADEDEX.Devices
                 Array.Copy(apn.GetByteArray(), 0, apnBytes, pointer, apn.GetByteArrayLength());
                 pointer += apn.GetByteArrayLength();
             }
-            apnBytes[pointer] = 0x1A;
+            apnBytes[pointer] = APN_MEMORY_END_OF_FILE;
 
             using (LivePCInterface _interface = LivePCInterface.GetLivePCInstance(CommunicationInterface, this.ComPort))
             {
@@ -672,7 +671,7 @@ namespace BRADEDEX.Devices
                     do
                     {
                         _success2 = SendReceiveStandard(FrameFactory.GetAPNSetFrame(RS485_ADDRESS, _transitionPointer, 
-                            apnBytes.SubArray((int)_transitionPointer, (int)(byte)Math.Min(MAX_APN_PAR, apnBytes.Length - _transitionPointer))), _interface);
+                            apnBytes.SubArray(_transitionPointer, Math.Min(MAX_APN_PAR, apnBytes.Length - _transitionPointer))), _interface);
                         if (_success2)
                             break;
                     } while (tries++ < 6);

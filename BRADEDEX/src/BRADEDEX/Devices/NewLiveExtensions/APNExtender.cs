@@ -34,25 +34,25 @@ namespace BRADEDEX.Devices.NewLiveExtensions
 
             int counter = tmp.Length;
 
-            byteArray[counter++] = 0x1F;
+            byteArray[counter++] = NewLive.APN_MEMORY_UNIT_SEPARATOR;
 
             tmp = ASCIIEncoding.ASCII.GetBytes(apn.Name);
             Array.Copy(tmp, 0, byteArray, counter, tmp.Length);
             counter += tmp.Length;
 
-            byteArray[counter++] = 0x1F;
+            byteArray[counter++] = NewLive.APN_MEMORY_UNIT_SEPARATOR;
 
             tmp = ASCIIEncoding.ASCII.GetBytes(apn.User);
             Array.Copy(tmp, 0, byteArray, counter, tmp.Length);
             counter += tmp.Length;
 
-            byteArray[counter++] = 0x1F;
+            byteArray[counter++] = NewLive.APN_MEMORY_UNIT_SEPARATOR;
 
             tmp = ASCIIEncoding.ASCII.GetBytes(apn.Password);
             Array.Copy(tmp, 0, byteArray, counter, tmp.Length);
             counter += tmp.Length;
             
-            byteArray[counter++] = 0x1F;
+            byteArray[counter++] = NewLive.APN_MEMORY_UNIT_SEPARATOR;
 
             // The authentication is written as the same string that GetByteArrayLength counted, so
             // the array is filled exactly.
@@ -60,7 +60,7 @@ namespace BRADEDEX.Devices.NewLiveExtensions
             Array.Copy(tmp, 0, byteArray, counter, tmp.Length);
             counter += tmp.Length;
 
-            byteArray[counter++] = 0x1E;
+            byteArray[counter++] = NewLive.APN_MEMORY_RECORD_SEPERATOR;
 
             return byteArray;
         }
