@@ -57,7 +57,7 @@ namespace BRADEDEX.Compression
         /// <returns>A String Array with the Filenames in it</returns>
         private string[] GetZippedEntries(string Filename)
         {
-            bool b1HasEntries = true;
+            bool hasEntries = true;
             string[] sa_returnstrings = new string[0];
             System.IO.FileStream ios = System.IO.File.OpenRead(Filename);
             ICSharpCode.SharpZipLib.Zip.ZipInputStream zis = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(ios);
@@ -70,7 +70,7 @@ namespace BRADEDEX.Compression
                     ICSharpCode.SharpZipLib.Zip.ZipEntry ze = zis.GetNextEntry();
                     if (ze == null)
                     {
-                        b1HasEntries = false;
+                        hasEntries = false;
                     }
                     else
                     {
@@ -78,17 +78,14 @@ namespace BRADEDEX.Compression
                         Array.Resize(ref sa_returnstrings, sa_returnstrings.Length + 1);
                         sa_returnstrings[sa_returnstrings.Length - 1] = ze.Name;
                     }
-                } while (b1HasEntries);
+                } while (hasEntries);
             }
             finally
             {
                 zis.Close();
                 ios.Close();
             }
-            
-            ios = null;
-            zis = null;
-            
+
             return sa_returnstrings;
         }
 
@@ -131,8 +128,7 @@ namespace BRADEDEX.Compression
                                 {
                                     using System.IO.FileStream streamWriter = new System.IO.FileStream(GetEntryPath(this._s_tempdir, ze.Name), System.IO.FileMode.Create, System.IO.FileAccess.Write);
                                     int iSize;
-                                    int siz = 1024;
-                                    byte[] data = new byte[siz];
+                                    byte[] data = new byte[1024];
                                     do
                                     {
                                         // Read returns 0 at the end of the entry. The last Write
