@@ -99,10 +99,10 @@ namespace BRADEDEX.Communication
                                 // On a mismatch the partial poll prefix plus the current byte is
                                 // passed on, e.g. poll AA BB CC, received AA BB 11 gives listeners AA
                                 // BB 11 in one array.
-                                byte[] missmatch = new byte[foundPollFrameIndex+1];//Data in PollFrame array not data-received-array, +1 because of the current byte
-                                Array.Copy(PollFrame, 0, missmatch, 0, foundPollFrameIndex);
-                                missmatch[missmatch.Length - 1] = data[iData];
-                                Received(missmatch);
+                                byte[] mismatch = new byte[foundPollFrameIndex+1];//Data in PollFrame array not data-received-array, +1 because of the current byte
+                                Array.Copy(PollFrame, 0, mismatch, 0, foundPollFrameIndex);
+                                mismatch[mismatch.Length - 1] = data[iData];
+                                Received(mismatch);
                             }
                             //Reset found index
                             foundPollFrameIndex = 0;
@@ -154,7 +154,7 @@ namespace BRADEDEX.Communication
             ((IDisposable)communicationInterface).Dispose();
         }
 
-        public Framing.FrameInterpreter Interpreter { get; set; }
+        public FrameInterpreter Interpreter { get; set; }
 
         /// <summary>
         /// Set the byte field that represents a poll frame

@@ -12,7 +12,7 @@ namespace BRADEDEX.Communication.Interface
 	public class Serial : ICom, IDisposable
 	{
 	    private SerialPort port;
-	    protected readonly EventWaitHandle waitHandle = new System.Threading.AutoResetEvent(true);
+	    protected readonly EventWaitHandle waitHandle = new AutoResetEvent(true);
 
 	    public string PortName
 	    {
