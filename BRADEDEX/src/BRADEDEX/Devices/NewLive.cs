@@ -453,7 +453,7 @@ namespace BRADEDEX.Devices
 
         public bool SendFWData(PCInterface _interface, ushort packetNumber, byte[] data)
         {
-            return this.SendReceiveStandard(FrameFactory.GetUpdatDataRequestFrame(RS485_ADDRESS, data, packetNumber), _interface, 3);
+            return this.SendReceiveStandard(FrameFactory.GetUpdateDataRequestFrame(RS485_ADDRESS, data, packetNumber), _interface, 3);
         }
 
         public bool StartUpdate(PCInterface _interface)
@@ -569,7 +569,7 @@ namespace BRADEDEX.Devices
             int tries = 0;
             // The length travels in one byte, and reads step by this amount, so the offsets are 0,
             // 127, 254 and so on.
-            int threshold = 127; // cannot be higher than 127
+            int blockLength = 127; // cannot be higher than 127
 
             using (LivePCInterface _interface = LivePCInterface.GetLivePCInstance(CommunicationInterface, this.ComPort))
             {
@@ -578,13 +578,13 @@ namespace BRADEDEX.Devices
                     Frame response;
                     // The cast to short keeps this within range, since 32768 / 127 gives at most
                     // 258 steps.
-                    _startPointer = (short)(_index++ * threshold);
+                    _startPointer = (short)(_index++ * blockLength);
 
                     bool success = false;
                     tries = 0;
                     do
                     {
-                        success = SendReceiveStandard(FrameFactory.GetAPNRequestFrame(RS485_ADDRESS, _startPointer, (byte)Math.Min(APN_MEMORY_SIZE - _startPointer, threshold)), out response, _interface, 0, 200);
+                        success = SendReceiveStandard(FrameFactory.GetAPNRequestFrame(RS485_ADDRESS, _startPointer, (byte)Math.Min(APN_MEMORY_SIZE - _startPointer, blockLength)), out response, _interface, 0, 200);
                         if (success)
                             break;
                     } while (tries++ < 6);
@@ -614,7 +614,7 @@ namespace BRADEDEX.Devices
                             continue;
                         }
                     }
-                } while (_success && !_finished && !_cleared && ((_index * threshold) < APN_MEMORY_SIZE));
+                } while (_success && !_finished && !_cleared && ((_index * blockLength) < APN_MEMORY_SIZE));
             }
 
             // A read counts as successful only if the end marker was seen.
@@ -639,9 +639,9 @@ namespace BRADEDEX.Devices
                 return _success;
             }
 
-            bool _success2;
+            bool _blockWritten;
             int tries = 0;
-            short _transitionPointer = 0;
+            short _startPointer = 0;
             
             // The extra byte holds the 0x1A end marker that follows the last record.
             int apnBytesLength = 1;
@@ -665,18 +665,18 @@ namespace BRADEDEX.Devices
                 // carries whatever remains.
                 for (int i = 0; (i * MAX_APN_PAR < apnBytes.Length) & _success; i++)
                 {                    
-                    _transitionPointer = (short)(MAX_APN_PAR * i);
+                    _startPointer = (short)(MAX_APN_PAR * i);
 
                     tries = 0;
                     do
                     {
-                        _success2 = SendReceiveStandard(FrameFactory.GetAPNSetFrame(RS485_ADDRESS, _transitionPointer, 
-                            apnBytes.SubArray(_transitionPointer, Math.Min(MAX_APN_PAR, apnBytes.Length - _transitionPointer))), _interface);
-                        if (_success2)
+                        _blockWritten = SendReceiveStandard(FrameFactory.GetAPNSetFrame(RS485_ADDRESS, _startPointer, 
+                            apnBytes.SubArray(_startPointer, Math.Min(MAX_APN_PAR, apnBytes.Length - _startPointer))), _interface);
+                        if (_blockWritten)
                             break;
                     } while (tries++ < 6);
 
-                    if (_success2)
+                    if (_blockWritten)
                         _success = true;
                     else
                         _success = false;
@@ -692,18 +692,18 @@ namespace BRADEDEX.Devices
             {
                 foreach (APN apn1 in this.APNs)
                 {
-                    bool b = false;
+                    bool found = false;
                     foreach(APN apn2 in apnList)
                     {
                         // This relies on the APN type's == operator; duplicates in either list are
                         // not matched one to one.
                         if (apn1 == apn2)
                         {
-                            b = true;
+                            found = true;
                             break;
                         }
                     }
-                    _success &= b;
+                    _success &= found;
                 }
             }
 

@@ -72,7 +72,7 @@ namespace BRADEDEX.Devices.NewLiveCommunication
             return frame;
         }
 
-        public static Frame GetUpdatDataRequestFrame(byte address = FrameFactory.RS485ADDRESS, byte[] data = null, ushort packetNumber = 0)
+        public static Frame GetUpdateDataRequestFrame(byte address = FrameFactory.RS485ADDRESS, byte[] data = null, ushort packetNumber = 0)
         {
             if (data == null)
             {
