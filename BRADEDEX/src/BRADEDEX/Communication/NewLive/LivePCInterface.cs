@@ -52,7 +52,7 @@ namespace BRADEDEX.Communication.NewLive
             return true;
         }
 
-        public void Dispose()
+        public new void Dispose()
         {
             if (IsOpen)
             {
